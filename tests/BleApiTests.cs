@@ -10,10 +10,12 @@ namespace GartaZa.Tests
     /// </summary>
     public class BleApiTests
     {
+        /// <summary>BleOpen at the printer's address, then ConnectCheck must be true.</summary>
         static BleApi Open(StandInPrinter printer)
         {
             BleApi api = new BleApi();
             Assert.True(api.BleOpen(printer.Address, 1000));
+            Assert.True(api.ConnectCheck(10));
             return api;
         }
 
@@ -21,7 +23,7 @@ namespace GartaZa.Tests
         public void OpenConnectsOnlyToThePrinterAtTheAddress()
         {
             StandInPrinter printer = new StandInPrinter(0x0A01, 50);
-            Assert.True(Open(printer).ConnectCheck(10));
+            Open(printer);
 
             BleApi elsewhere = new BleApi();
             Assert.True(elsewhere.BleOpen(0x0A02, 300));
@@ -34,7 +36,6 @@ namespace GartaZa.Tests
         public void CloseEndsTheLinkAndMayBeRepeated()
         {
             BleApi api = Open(new StandInPrinter(0x0B01, 50));
-            Assert.True(api.ConnectCheck(10));
             api.BleClose();
             Assert.False(api.ConnectCheck(1));
             api.BleClose();
@@ -45,7 +46,6 @@ namespace GartaZa.Tests
         {
             StandInPrinter printer = new StandInPrinter(0x0C01, 50);
             BleApi api = Open(printer);
-            Assert.True(api.ConnectCheck(10));
             byte[] data = Enumerable.Range(0, 45).Select(i => (byte)i).ToArray();
 
             api.BleWrite(data);
@@ -61,7 +61,6 @@ namespace GartaZa.Tests
         {
             StandInPrinter printer = new StandInPrinter(0x0D01, 50);
             BleApi api = Open(printer);
-            Assert.True(api.ConnectCheck(10));
 
             printer.Send(new byte[] { 0x10, 0x04, 0x20 });
             byte[] data = new byte[16];
@@ -74,7 +73,6 @@ namespace GartaZa.Tests
         {
             StandInPrinter printer = new StandInPrinter(0x0D02, 50);
             BleApi api = Open(printer);
-            Assert.True(api.ConnectCheck(10));
             byte[] sent = Enumerable.Range(1, 10).Select(i => (byte)i).ToArray();
             printer.Send(sent);
 
@@ -92,7 +90,6 @@ namespace GartaZa.Tests
         {
             StandInPrinter printer = new StandInPrinter(0x0E01, 50);
             BleApi api = Open(printer);
-            Assert.True(api.ConnectCheck(10));
             Assert.False(api.PowerCheck(3));
 
             api.PowerOn("AB");
@@ -111,7 +108,6 @@ namespace GartaZa.Tests
             Assert.Equal(-1, capa);
 
             BleApi api = Open(new StandInPrinter(0x0F01, 73));
-            Assert.True(api.ConnectCheck(10));
             Assert.True(api.BatteryCheck(ref capa));
             Assert.Equal(73, capa);
         }
@@ -121,7 +117,6 @@ namespace GartaZa.Tests
         {
             StandInPrinter printer = new StandInPrinter(0x0F02, 41);
             BleApi api = Open(printer);
-            Assert.True(api.ConnectCheck(10));
             printer.Send(new byte[] { 0x55 });
 
             int capa = 0;
