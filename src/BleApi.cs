@@ -24,8 +24,9 @@ namespace GartaZa
 
         public bool BleOpen(UInt64 address, int delay)
         {
-            // A new module replaces any earlier one without closing it; on a failed open the field
+            // An earlier link is closed before a new module replaces it; on a failed open the field
             // is cleared so later calls see no link.
+            BleClose();
             ble = new BlePrintModule();
             bool ret = ble.open(address, delay);
             if (!ret)

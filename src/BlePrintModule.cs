@@ -370,27 +370,30 @@ namespace GartaZa
             {
                 Thread.Sleep(BLE_DELAY);
 
-                if (read_count_printer > 0)
+                lock (read_buffer_printer)
                 {
-                    int cnt;
-                    if(read_count_printer > data.Length)
+                    if (read_count_printer > 0)
                     {
-                        cnt = data.Length;
-                    }
-                    else
-                    {
-                        cnt = read_count_printer;
-                    }
-                    ret = cnt;
+                        int cnt;
+                        if(read_count_printer > data.Length)
+                        {
+                            cnt = data.Length;
+                        }
+                        else
+                        {
+                            cnt = read_count_printer;
+                        }
+                        ret = cnt;
 
-                    for (i = 0; i < cnt; i++) data[i] = read_buffer_printer[i];
-                    if (cnt > 0)
-                    {
-                        // Shifting the remainder down keeps unread bytes starting at index 0,
-                        // which the notification handler relies on.
-                        Array.Copy(read_buffer_printer, cnt, read_buffer_printer, 0, read_count_printer - cnt);
+                        for (i = 0; i < cnt; i++) data[i] = read_buffer_printer[i];
+                        if (cnt > 0)
+                        {
+                            // Shifting the remainder down keeps unread bytes starting at index 0,
+                            // which the notification handler relies on.
+                            Array.Copy(read_buffer_printer, cnt, read_buffer_printer, 0, read_count_printer - cnt);
+                        }
+                        read_count_printer -= cnt;
                     }
-                    read_count_printer -= cnt;
                 }
             }
 
@@ -410,24 +413,27 @@ namespace GartaZa
             {
                 Thread.Sleep(BLE_DELAY);
 
-                if (read_count_printer > 0)
+                lock (read_buffer_printer)
                 {
-                    int cnt;
-                    if (read_count_printer > length)
+                    if (read_count_printer > 0)
                     {
-                        cnt = length;
+                        int cnt;
+                        if (read_count_printer > length)
+                        {
+                            cnt = length;
+                        }
+                        else
+                        {
+                            cnt = read_count_printer;
+                        }
+                        ret = read_count_printer;
+                        for (i = 0; i < cnt; i++) data[off + i] = read_buffer_printer[i];
+                        if (cnt > 0)
+                        {
+                            Array.Copy(read_buffer_printer, cnt, read_buffer_printer, 0, read_count_printer - cnt);
+                        }
+                        read_count_printer -= cnt;
                     }
-                    else
-                    {
-                        cnt = read_count_printer;
-                    }
-                    ret = read_count_printer;
-                    for (i = 0; i < cnt; i++) data[off + i] = read_buffer_printer[i];
-                    if (cnt > 0)
-                    {
-                        Array.Copy(read_buffer_printer, cnt, read_buffer_printer, 0, read_count_printer - cnt);
-                    }
-                    read_count_printer -= cnt;
                 }
             }
 
@@ -450,6 +456,11 @@ namespace GartaZa
                 }
 
                 Thread.Sleep(BLE_DELAY);
+
+                if ((PowerReadResult == null) || (PowerReadResult.Value == null))
+                {
+                    return ret;
+                }
 
                 data = new byte[PowerReadResult.Value.Length];
                 DataReader.FromBuffer(PowerReadResult.Value).ReadBytes(data);
@@ -478,6 +489,11 @@ namespace GartaZa
                 }
 
                 Thread.Sleep(BLE_DELAY);
+
+                if ((PowerReadResult == null) || (PowerReadResult.Value == null))
+                {
+                    return ret;
+                }
 
                 byte[] ary = new byte[PowerReadResult.Value.Length];
                 DataReader.FromBuffer(PowerReadResult.Value).ReadBytes(ary);
@@ -652,7 +668,17 @@ namespace GartaZa
                     charPrinterWrite = null;
                     charPowerRead = null;
                 }
-                catch { };
+                catch
+                {
+                    // A step that throws releases what was opened, as the checks above do.
+                    if (connect_services != null)
+                    {
+                        for (int i = 0; i < connect_services.Services.Count; i++) connect_services.Services[i].Dispose();
+                        connect_services = null;
+                    }
+                    if (connect_device != null) connect_device.Dispose();
+                    connect_device = null;
+                };
             }
         }
 
@@ -740,15 +766,18 @@ namespace GartaZa
             Byte[] byteList = new byte[buf.Length];
             reader.ReadBytes(byteList);
 
-            for (i = 0; i < byteList.Length; i++)
+            lock (read_buffer_printer)
             {
-                read_buffer_printer[read_count_printer++] = byteList[i];
-
-                // When 2048 bytes are reached, the index wraps to 0 and the count restarts, so
-                // earlier unread data is overwritten and lost.
-                if (read_count_printer >= read_buffer_printer.Length)
+                for (i = 0; i < byteList.Length; i++)
                 {
-                    read_count_printer = 0;
+                    read_buffer_printer[read_count_printer++] = byteList[i];
+
+                    // When 2048 bytes are reached, the index wraps to 0 and the count restarts, so
+                    // earlier unread data is overwritten and lost.
+                    if (read_count_printer >= read_buffer_printer.Length)
+                    {
+                        read_count_printer = 0;
+                    }
                 }
             }
         }
