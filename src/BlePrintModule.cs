@@ -529,9 +529,9 @@ namespace GartaZa
 
             bool serv = false;
 
-            foreach (var serv1 in args.Advertisement.ServiceUuids)
+            foreach (var serviceUuid in args.Advertisement.ServiceUuids)
             {
-                if (serv1 == UUID_PRINTER_SERV) { 
+                if (serviceUuid == UUID_PRINTER_SERV) { 
                     serv = true; 
                 }
             }
@@ -598,13 +598,10 @@ namespace GartaZa
                         // Read once for an initial value, then switched to notifications. If the
                         // Notify descriptor write fails, no handler is attached, but the
                         // connection still counts as initialised.
-                        GattCharacteristic testPrintChar = charPrinterRead.Characteristics.First();
-                        if (testPrintChar != null)
+                        GattCharacteristic printerReadChar = charPrinterRead.Characteristics.First();
+                        if (printerReadChar != null)
                         {
-                            GattReadResult charPrinteReadResult = await testPrintChar.ReadValueAsync();
-
-                            PrinterReadResult = charPrinteReadResult;
-
+                            PrinterReadResult = await printerReadChar.ReadValueAsync();
                         }
                         else
                         {
@@ -618,25 +615,22 @@ namespace GartaZa
                             return;
                         }
 
-                        if (await testPrintChar.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify) == GattCommunicationStatus.Success)
+                        if (await printerReadChar.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify) == GattCommunicationStatus.Success)
 
                         {
-                            testPrintChar.ValueChanged += Changed_data_printer;
+                            printerReadChar.ValueChanged += Changed_data_printer;
                         }
 
-                        testPrintChar = null;
+                        printerReadChar = null;
                     }
 
                     //セサンセンサの通知（レスポンス）の有効化
                     if (charPowerRead.Status == GattCommunicationStatus.Success)
                     {
-                        GattCharacteristic testPrintChar = charPowerRead.Characteristics.First();
-                        if (testPrintChar != null)
+                        GattCharacteristic powerReadChar = charPowerRead.Characteristics.First();
+                        if (powerReadChar != null)
                         {
-                            GattReadResult charPrinteReadResult = await testPrintChar.ReadValueAsync();
-
-                            PowerReadResult = charPrinteReadResult;
-
+                            PowerReadResult = await powerReadChar.ReadValueAsync();
                         }
                         else
                         {
@@ -650,11 +644,11 @@ namespace GartaZa
                             return;
                         }
 
-                        if (await testPrintChar.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify) == GattCommunicationStatus.Success)
+                        if (await powerReadChar.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify) == GattCommunicationStatus.Success)
                         {
-                            testPrintChar.ValueChanged += Changed_data_power;
+                            powerReadChar.ValueChanged += Changed_data_power;
                         }
-                        testPrintChar = null;
+                        powerReadChar = null;
                     }
 
                     // Set only after both notification setups have been attempted. The send and
