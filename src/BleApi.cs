@@ -105,8 +105,7 @@ namespace GartaZa
         {
             // The name is sent with a trailing zero byte as terminator, so a name of "AB" goes out
             // as three ASCII bytes.
-            String nameString = name + "\0";
-            byte[] cmd = System.Text.Encoding.ASCII.GetBytes(nameString);
+            byte[] cmd = System.Text.Encoding.ASCII.GetBytes(name + "\0");
             if (ble != null)
             {
                 ble.write_power(cmd);
@@ -116,7 +115,7 @@ namespace GartaZa
         public void PowerOff()
         {
             // The last byte is 0x01 shifted left by 3, that is 0x08.
-            byte[] cmd = new byte[] { 0x10, 0x14, 0x02, 0x01, (byte)(0x01 << 3) };
+            byte[] cmd = new byte[] { 0x10, 0x14, 0x02, 0x01, 0x01 << 3 };
             if (ble != null)
             {
                 ble.write_printer(cmd);
@@ -144,7 +143,7 @@ namespace GartaZa
                 {
                     // Only the low four bits of the last byte received are tested; status 1 or 4
                     // counts as powered.
-                    byte stat = (byte)(data[len - 1] & (byte)0x0F);
+                    byte stat = (byte)(data[len - 1] & 0x0F);
                     if (stat == 1 || stat == 4)
                     {
                         ret = true;

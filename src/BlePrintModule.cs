@@ -59,8 +59,6 @@ namespace GartaZa
         /// </summary>
         public bool open(ulong address, int delay)
         {
-            bool status = true;
-
             //初期化
             connect_device = null;
             connect_services = null;
@@ -107,7 +105,7 @@ namespace GartaZa
                 // delay runs out is not picked up later.
                 advWatcher.Stop();
             }
-            return status;
+            return true;
         }
         public bool check()
         {
